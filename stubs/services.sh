@@ -9,5 +9,5 @@ pg_isready -q || { rm -f /var/run/postgresql/.s.PGSQL.5432.lock; service postgre
 [ "$(as_postgres "SELECT 1 FROM pg_roles WHERE rolname = '$user'")" = 1 ] || as_postgres "CREATE ROLE \"$user\" LOGIN PASSWORD '$password'"
 [ "$(as_postgres "SELECT 1 FROM pg_database WHERE datname = '$database'")" = 1 ] || as_postgres "CREATE DATABASE \"$database\" OWNER \"$user\""
 PGPASSWORD=$password PGOPTIONS="-c client_min_messages=warning" psql -qX -v ON_ERROR_STOP=1 -h localhost -U "$user" -d "$database" -f src/Database/schema.sql
-curl -s -o /dev/null http://127.0.0.1:8740/ || setsid python3 -m http.server 8740 --bind 127.0.0.1 --directory stubs/bm > /tmp/bm-stand-in.log 2>&1 < /dev/null &
+curl -s -o /dev/null http://127.0.0.1:8740/ || setsid -f python3 -m http.server 8740 --bind 127.0.0.1 --directory stubs/bm > /tmp/bm-stand-in.log 2>&1 < /dev/null
 sleep 1
