@@ -187,11 +187,9 @@ namespace RalmeRix.BMService
 
         protected override void Work(object o)
         {
+            var started = false;
             try
             {
-                ServiceConfig = new ServiceConfig();
-                Logger = new Logger(_bmServiceConfig, MethodBase.GetCurrentMethod().DeclaringType);
-
                 Logger.Log("Work Begin", TraceLevel.Verbose, _bmServiceConfig);
 
                 if (!(o is CancellationToken))
@@ -216,8 +214,11 @@ namespace RalmeRix.BMService
                         return;
                     }
 
-                    IsWorking = true;
+                    IsWorking = started = true;
                 }
+
+                ServiceConfig = new ServiceConfig();
+                Logger = new Logger(_bmServiceConfig, MethodBase.GetCurrentMethod().DeclaringType);
 
                 //------------------------------------------------------------------
                 // Initialiser BM-agent
@@ -264,7 +265,7 @@ namespace RalmeRix.BMService
             {
                 lock (_lock)
                 {
-                    IsWorking = false;
+                    IsWorking &= !started;
                 }
             }
         }
