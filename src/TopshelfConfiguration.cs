@@ -24,8 +24,6 @@ namespace RalmeRix.BMService
           configure.StartAutomatically();
           configure.RunAsLocalSystem();
           configure.SetInstanceName("Instance_1");
-          // Values come from appSettings when the host is configured; a missing key reads as null
-          // and concatenates as empty text, so the description still builds.
           configure.SetDescription("BoM Service is running on " + ConfigurationManager.AppSettings.Get("ServiceAddress") + ":" + ConfigurationManager.AppSettings.Get("ServicePort") + "/PrireVexAPI");
           configure.SetServiceName("BoM");
         });
